@@ -86,8 +86,8 @@ namespace Dorrevio.Service.ContainerAudit
             try
             {
                 var service_nm = "audit";
-                ParseArguments(_args);
                 DorrevioLog.InitLog(DorrevioUtil.GetLogConfig(service_nm));
+                ParseArguments(_args);
                 DorrevioLog.InitConsole(_mDebug ? Level.Debug : _mVerbose ? Level.Info : Level.Warn);
 
                 singleton = DorrevioUtil.ApplicationLock(service_nm);
