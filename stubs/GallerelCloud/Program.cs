@@ -1,5 +1,4 @@
-// Stand-in for the Gallerel cloud (CloudAuth v2.0 sign-in and the Cloud Files container HEAD),
-// for tests and local runs; not the real service. Users come from --users, containers are folders under --data.
+// Stand-in for the Gallerel cloud (sign-in and the container HEAD), for tests and local runs; not the real service.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
@@ -15,8 +14,7 @@ IResult Access(JsonNode user)
     var token = Guid.NewGuid().ToString("N");
     tokens[token] = user;
     var role = (bool)user["admin"] ? "identity:user-admin" : "identity:default";
-    return Results.Json(new { access = new {
-        token = new { id = token },
+    return Results.Json(new { access = new { token = new { id = token },
         user = new { id = (string)user["id"], name = (string)user["username"], roles = new[] { new { name = role } } } } });
 }
 
@@ -24,11 +22,8 @@ app.MapPost("/v2.0/tokens", (JsonObject body, HttpRequest req) =>
 {
     var auth = body["auth"];
     if (auth["impersonation"] is JsonNode imp)
-    {
-        if (Caller(req) == null)
-            return Results.Unauthorized();
-        return Find((string)imp["username"]) is JsonNode found ? Access(found) : Results.NotFound();
-    }
+        return Caller(req) == null ? Results.Unauthorized()
+            : Find((string)imp["username"]) is JsonNode found ? Access(found) : Results.NotFound();
     var creds = auth["passwordCredentials"];
     var user = Find((string)creds["username"]);
     return user != null && (string)user["password"] == (string)creds["password"] ? Access(user) : Results.Unauthorized();
@@ -38,21 +33,21 @@ app.MapGet("/v2.0/users/{id}/admins", (string id, HttpRequest req) =>
 {
     if (Caller(req) == null)
         return Results.Unauthorized();
-    var account = users.Where(u => (string)u["id"] == id).Select(u => (int)u["account"]).FirstOrDefault();
+    var account = (int?)users.FirstOrDefault(u => (string)u["id"] == id)?["account"];
     return Results.Json(new { users = users.Where(u => (int)u["account"] == account && (bool)u["admin"])
         .Select(u => new { id = (string)u["id"], username = (string)u["username"] }) });
 });
 
-app.MapMethods("/v1/{account}/{container}", new[] { "HEAD" }, (int account, string container, HttpRequest req, HttpResponse resp) =>
+app.MapMethods("/v1/{account}/{container}", ["HEAD"], (int account, string container, HttpContext ctx) =>
 {
-    if ((int?)Caller(req)?["account"] != account)
+    if ((int?)Caller(ctx.Request)?["account"] != account)
         return Results.Unauthorized();
     var dir = new DirectoryInfo(Path.Combine(app.Configuration["data"], account.ToString(), container));
     if (!dir.Exists)
         return Results.NotFound();
     var files = dir.GetFiles("*", SearchOption.AllDirectories);
-    resp.Headers["X-Container-Object-Count"] = files.Length.ToString();
-    resp.Headers["X-Container-Bytes-Used"] = files.Sum(f => f.Length).ToString();
+    ctx.Response.Headers["X-Container-Object-Count"] = files.Length.ToString();
+    ctx.Response.Headers["X-Container-Bytes-Used"] = files.Sum(f => f.Length).ToString();
     return Results.NoContent();
 });
 

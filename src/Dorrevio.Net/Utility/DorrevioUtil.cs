@@ -1,9 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using CommandLine;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
+using log4net.Core;
+using YamlDotNet.RepresentationModel;
 
 namespace Dorrevio.Net.Utility
 {
@@ -11,26 +19,19 @@ namespace Dorrevio.Net.Utility
 
     public sealed class ScopeLog : IDisposable
     {
-        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(ScopeLog));
+        private static readonly ILog log = LogManager.GetLogger(typeof(ScopeLog));
         private readonly string _mCaller;
 
-        public ScopeLog([CallerMemberName] string caller = "")
-        {
-            _mCaller = caller;
-            log.Debug("Entering " + _mCaller);
-        }
+        public ScopeLog([CallerMemberName] string caller = "") => log.Debug("Entering " + (_mCaller = caller));
 
-        public void Dispose()
-        {
-            log.Debug("Leaving " + _mCaller);
-        }
+        public void Dispose() => log.Debug("Leaving " + _mCaller);
     }
 
     public static class DorrevioUtil
     {
-        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(DorrevioUtil));
+        private static readonly ILog log = LogManager.GetLogger(typeof(DorrevioUtil));
 
-        public static volatile bool _mSingletonRelease = false;
+        public static volatile bool _mSingletonRelease;
 
         public static bool confirm(string prompt)
         {
@@ -44,16 +45,10 @@ namespace Dorrevio.Net.Utility
             Environment.Exit(errs.IsHelp() || errs.IsVersion() ? 0 : 1);
         }
 
-        public static string GetAppConfig(string service)
-        {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                ".config", "cbu", "containeraudit.yaml");
-        }
+        public static string GetAppConfig(string service) => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cbu", "containeraudit.yaml");
 
-        public static string GetLogConfig(string service)
-        {
-            return Path.Combine(AppContext.BaseDirectory, service + ".log4net.config");
-        }
+        public static string GetLogConfig(string service) => Path.Combine(AppContext.BaseDirectory, service + ".log4net.config");
 
         public static Thread ApplicationLock(string service)
         {
@@ -61,16 +56,7 @@ namespace Dorrevio.Net.Utility
             {
                 using (var mutex = new Mutex(false, @"Global\dorrevio." + service))
                 {
-                    bool owned;
-                    try
-                    {
-                        owned = mutex.WaitOne(0);
-                    }
-                    catch (AbandonedMutexException)
-                    {
-                        owned = true;
-                    }
-                    if (!owned)
+                    if (!mutex.WaitOne(0))
                     {
                         log.Fatal(service + " is already running");
                         Environment.Exit(1);
@@ -80,6 +66,56 @@ namespace Dorrevio.Net.Utility
                     mutex.ReleaseMutex();
                 }
             });
+        }
+    }
+
+    public static class DorrevioLog
+    {
+        public static void InitLog(string path)
+        {
+            XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo(path));
+        }
+
+        public static void InitConsole(Level level)
+        {
+            foreach (var appender in LogManager.GetRepository(Assembly.GetEntryAssembly())
+                         .GetAppenders().OfType<ConsoleAppender>())
+                appender.Threshold = level;
+        }
+    }
+
+    public static class YamlConfManager
+    {
+        private static YamlMappingNode _mRoot;
+
+        public static void LoadYamlConfiguration(string path)
+        {
+            var yaml = new YamlStream();
+            using (var reader = File.OpenText(path))
+                yaml.Load(reader);
+            _mRoot = (YamlMappingNode)yaml.Documents[0].RootNode;
+        }
+
+        public static string GetScalarValue(string section, string key) =>
+            ((YamlScalarNode)((YamlMappingNode)_mRoot[section])[key]).Value;
+    }
+
+    public static class ExceptionExtensions
+    {
+        public static Exception Unwrapped(this Exception ex)
+        {
+            while (ex.InnerException != null)
+                ex = ex.InnerException;
+            return ex;
+        }
+
+        public static HttpStatusCode? RespCode(this Exception ex) =>
+            ((ex.Unwrapped() as WebException)?.Response as HttpWebResponse)?.StatusCode;
+
+        public static string Summary(this WebException ex)
+        {
+            var resp = (HttpWebResponse)ex.Response;
+            return $"{(int)resp.StatusCode} {resp.StatusCode}: {resp.Method} {resp.ResponseUri}";
         }
     }
 }

@@ -8,12 +8,10 @@ namespace Dorrevio.Net.DataAccess.ContainerAudit
     {
         public List<MachineAgent> GetMachineAgentsNotDeleted()
         {
-            var agents = new List<MachineAgent>();
-            using (var conn = ConsoleDb.Open())
+            return ConsoleDb.Run("SELECT ID, UserDomainId, CloudAccountId, ContainerName "
+                                 + "FROM MachineAgents WHERE IsDeleted = 0", cmd =>
             {
-                var cmd = conn.CreateCommand();
-                cmd.CommandText = "SELECT ID, UserDomainId, CloudAccountId, ContainerName "
-                                  + "FROM MachineAgents WHERE IsDeleted = 0";
+                var agents = new List<MachineAgent>();
                 using (var reader = cmd.ExecuteReader())
                     while (reader.Read())
                         agents.Add(new MachineAgent
@@ -23,22 +21,14 @@ namespace Dorrevio.Net.DataAccess.ContainerAudit
                             CloudAccountId = reader.GetInt32(2),
                             ContainerName = reader.GetString(3),
                         });
-            }
-            return agents;
+                return agents;
+            });
         }
 
         public void InsertContainerSnapshot(MachineAgent agent)
         {
-            using (var conn = ConsoleDb.Open())
-            {
-                var cmd = conn.CreateCommand();
-                cmd.CommandText = "INSERT INTO ContainerSnapshots VALUES ($id, $objects, $bytes, $at)";
-                cmd.Parameters.AddWithValue("$id", agent.ID);
-                cmd.Parameters.AddWithValue("$objects", agent.TotalObjectsInVolume);
-                cmd.Parameters.AddWithValue("$bytes", agent.TotalStorage);
-                cmd.Parameters.AddWithValue("$at", DateTime.UtcNow.ToString("o"));
-                cmd.ExecuteNonQuery();
-            }
+            ConsoleDb.Run("INSERT INTO ContainerSnapshots VALUES ($0, $1, $2, $3)", cmd => cmd.ExecuteNonQuery(),
+                agent.ID, agent.TotalObjectsInVolume, agent.TotalStorage, DateTime.UtcNow.ToString("o"));
         }
     }
 }

@@ -6,14 +6,12 @@ namespace Dorrevio.Net.DataAccess.Users
     {
         public User GetUser(int userDomainId)
         {
-            using (var conn = ConsoleDb.Open())
+            return new User
             {
-                var cmd = conn.CreateCommand();
-                cmd.CommandText = "SELECT UserName FROM Users WHERE UserDomainId = $id";
-                cmd.Parameters.AddWithValue("$id", userDomainId);
-                var name = (string)cmd.ExecuteScalar();
-                return name == null ? null : new User { UserDomainId = userDomainId, UserName = name };
-            }
+                UserDomainId = userDomainId,
+                UserName = (string)ConsoleDb.Run("SELECT UserName FROM Users WHERE UserDomainId = $0",
+                    cmd => cmd.ExecuteScalar(), userDomainId),
+            };
         }
     }
 }

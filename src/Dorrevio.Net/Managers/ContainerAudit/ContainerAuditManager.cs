@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Dorrevio.Net.DataAccess.ContainerAudit;
-using Dorrevio.Net.ExternalAPIs.Gallerel;
+using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth.V2;
 using Dorrevio.Net.Managers.Authentication;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Settings;
@@ -28,7 +28,7 @@ namespace Dorrevio.Net.Managers.ContainerAudit
         {
             string url = AppSetting.Settings[WEBSITE_SETTING.GALLEREL_cloudfiles_url.ToString()]
                          + $"/{agent.CloudAccountId}/{agent.ContainerName}";
-            using (var resp = GallerelApi.Send("HEAD", url, AuthenticationManager.CurrentLogin.AuthToken))
+            using (var resp = CloudAuth_v2_0.Send("HEAD", url, AuthenticationManager.CurrentLogin.AuthToken))
             {
                 agent.TotalObjectsInVolume = long.Parse(resp.Headers["X-Container-Object-Count"]);
                 agent.TotalStorage = long.Parse(resp.Headers["X-Container-Bytes-Used"]);

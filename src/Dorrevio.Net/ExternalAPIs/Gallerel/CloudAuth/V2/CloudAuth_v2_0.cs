@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dorrevio.Net.Models.Security.Authentication;
@@ -15,9 +17,24 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth.V2
     {
         private static string Url => AppSetting.Settings[WEBSITE_SETTING.GALLEREL_cloudauth_url.ToString()];
 
+        public static HttpWebResponse Send(string method, string url, string token, string json = null)
+        {
+            var req = WebRequest.CreateHttp(url);
+            req.Method = method;
+            if (token != null)
+                req.Headers["X-Auth-Token"] = token;
+            if (json != null)
+            {
+                req.ContentType = "application/json";
+                using (var writer = new StreamWriter(req.GetRequestStream()))
+                    writer.Write(json);
+            }
+            return (HttpWebResponse)req.GetResponse();
+        }
+
         public static LoginDetails GetToken(string token, object auth)
         {
-            using (var resp = GallerelApi.Send("POST", Url + "/tokens", token, JsonSerializer.Serialize(new { auth })))
+            using (var resp = Send("POST", Url + "/tokens", token, JsonSerializer.Serialize(new { auth })))
             {
                 var access = JsonNode.Parse(resp.GetResponseStream())["access"];
                 return new LoginDetails
@@ -33,7 +50,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth.V2
 
         public static GallerelUser GetUserAdmin(string token, string userId)
         {
-            using (var resp = GallerelApi.Send("GET", $"{Url}/users/{userId}/admins", token))
+            using (var resp = Send("GET", $"{Url}/users/{userId}/admins", token))
                 return new GallerelUser
                 {
                     username = (string)JsonNode.Parse(resp.GetResponseStream())["users"][0]["username"],
