@@ -26,7 +26,7 @@ app.MapPost("/v2.0/tokens", (JsonObject body, HttpRequest req) =>
             : Find((string)imp["username"]) is JsonNode found ? Access(found) : Results.NotFound();
     var creds = auth["passwordCredentials"];
     var user = Find((string)creds["username"]);
-    return user != null && (string)user["password"] == (string)creds["password"] ? Access(user) : Results.Unauthorized();
+    return user?["password"] != null && (string)user["password"] == (string)creds["password"] ? Access(user) : Results.Unauthorized();
 });
 
 app.MapGet("/v2.0/users/{id}/admins", (string id, HttpRequest req) =>
