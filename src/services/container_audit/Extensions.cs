@@ -18,11 +18,11 @@ namespace Dorrevio.Service.ContainerAudit
             int actid = agent.CloudAccountId;
             string ctnr_id =
                 agent.ContainerName.Split("_").Last();
-            long n_flies = agent.TotalObjectsInVolume;
+            long n_files = agent.TotalObjectsInVolume;
             long nbytes = agent.TotalStorage;
             string rv = $"{actid}::{id}::{ctnr_id}";
             if (with_stats)
-                rv += $" ({n_flies} objects, {nbytes} bytes)";
+                rv += $" ({n_files} objects, {nbytes} bytes)";
             return rv;
         }
         
