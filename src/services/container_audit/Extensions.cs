@@ -32,7 +32,7 @@ namespace Dorrevio.Service.ContainerAudit
             return ex.Unwrapped()
                 is System.Security.Authentication.AuthenticationException
                 || code is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden
-                                 or AccountProblem ? true : false;
+                                 or AccountProblem;
         }
     }
 }
