@@ -123,24 +123,24 @@ namespace Dorrevio.Service.ContainerAudit
         private void AuthenticateServiceUser()
         {
             log.Debug("Authenticating Container Audit service user...");
-            var authX = new Dorrevio.Net.Models.Security.Authentication.AppUserCredentials
+            var credentials = new Dorrevio.Net.Models.Security.Authentication.AppUserCredentials
             {
                 Username = Dorrevio.Net.Settings.AppSetting.Settings[
                     Dorrevio.Net.Settings.WEBSITE_SETTING.MANAGEMENT_CONSOLE_container_audit_svc_user.ToString()],
                 Password = Dorrevio.Net.Settings.AppSetting.Settings[
                     Dorrevio.Net.Settings.WEBSITE_SETTING.MANAGEMENT_CONSOLE_container_audit_svc_pwd.ToString()],
             };
-            var loggedIn = _authenticationManager.Authenticate(authX);
+            var loggedIn = _authenticationManager.Authenticate(credentials);
             if (loggedIn.IsAuthenticated)
             {
                 log.Debug("Successfully authenticated as service user "
-                          + authX.Username);
+                          + credentials.Username);
                 return;
             }
             else
             {
                 log.Fatal("Failed to authenticate as service user "
-                          + authX.Username);
+                          + credentials.Username);
                 Environment.Exit(1);
             }
         }
@@ -171,9 +171,9 @@ namespace Dorrevio.Service.ContainerAudit
                 var ld = _authenticationManager.Authenticate(user.UserName);
                 if (ld != null && !ld.HasAdminRole)
                 {
-                    var userX = Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth
+                    var userAdmin = Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth
                         .V2.CloudAuth_v2_0.GetUserAdmin(ld.AuthToken, ld.KeystoneUserId);
-                    ld = _authenticationManager.Authenticate(userX.username);
+                    ld = _authenticationManager.Authenticate(userAdmin.username);
                 }
 
                 if (ld != null && ld.IsAuthenticated)
